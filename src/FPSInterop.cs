@@ -18,6 +18,21 @@ public unsafe class PrintProxy : IDisposable
     #endregion
 
     #region Methods
+    [return: MarshalAs(UnmanagedType.U1)]
+    public bool Initialize(string appName, string logPath, string formsPath, string fontsPath)
+    {
+        // The context frees the four wchar_t strings once the engine has answered.
+        using (msclr.interop.marshal_context context = new msclr.interop.marshal_context())
+        {
+            char* app, log, forms, fonts;
+            context._clean_up_list.AddLast(new msclr.interop.UnicodeStringMarshaler(&app, appName));
+            context._clean_up_list.AddLast(new msclr.interop.UnicodeStringMarshaler(&log, logPath));
+            context._clean_up_list.AddLast(new msclr.interop.UnicodeStringMarshaler(&forms, formsPath));
+            context._clean_up_list.AddLast(new msclr.interop.UnicodeStringMarshaler(&fonts, fontsPath));
+            return FPSEngine.Initialize(app, log, forms, fonts);
+        }
+    }
+
     public void SetFPSDumpParams(std.NativeString* filePath, [MarshalAs(UnmanagedType.U1)] bool dumpEnabled)
     {
         // Dumping is only active when a dump location is given
