@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-// Native std::string helpers on the 24-byte layout: characters chars below capacity 16, else a
+// Native std::string helpers on the 24-byte layout: characters inline below capacity 16, else a
 // buffer pointer at offset 0; length at 16, capacity at 20.
 internal static unsafe class Module1
 {
