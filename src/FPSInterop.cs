@@ -164,14 +164,14 @@ namespace msclr.interop
         #region Methods
         private void FreeBuffer()
         {
-            Module1.wp((void*)_ptr);
+            Module1.wp(_ptr);
         }
 
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
             {
-                Module1.wp((void*)_ptr);
+                Module1.wp(_ptr);
             }
             else
             {
